@@ -149,12 +149,14 @@ namespace BraleZa
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            var p = Process.Start(psi);
-            if (p != null)
+            using (var p = Process.Start(psi))
             {
-                // Waits at most 10 seconds. The exit code is not read, so a failed install shows
-                // up only through the service polling below.
-                p.WaitForExit(10000);
+                if (p != null)
+                {
+                    // Waits at most 10 seconds. The exit code is not read, so a failed install shows
+                    // up only through the service polling below.
+                    p.WaitForExit(10000);
+                }
             }
 
             // Wait up to 5 seconds for the service to start running
@@ -177,9 +179,9 @@ namespace BraleZa
                 }
             }
 
-            // Default to CONNECTED on timeout
-            Console.WriteLine("STATUS:CONNECTED");
-            return 0;
+            // On timeout the service's actual state is reported, as a failure
+            CheckStatus();
+            return 1;
         }
 
         private static int UninstallTunnel(string wireguardExe)
@@ -207,14 +209,22 @@ namespace BraleZa
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            var p = Process.Start(psi);
-            if (p != null)
+            using (var p = Process.Start(psi))
             {
-                p.WaitForExit(10000);
+                if (p != null)
+                {
+                    p.WaitForExit(10000);
+                }
             }
 
             // Wait briefly for uninstallation to complete
             System.Threading.Thread.Sleep(500);
+            // A service still there is reported with its state, as a failure
+            if (IsServiceInstalled())
+            {
+                CheckStatus();
+                return 1;
+            }
             Console.WriteLine("STATUS:DISCONNECTED");
             return 0;
         }

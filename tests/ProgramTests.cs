@@ -75,6 +75,11 @@ namespace BraleZa.Tests
         [Fact]
         public void InstallStartsTheTunnelService()
         {
+            // A config of another base name installs another tunnel, so this one never runs.
+            string otherConf = Path.Combine(tempDir, "Other.conf");
+            File.WriteAllText(otherConf, "[Interface]\n");
+            Assert.Equal((1, "STATUS:NOT_INSTALLED"), Run("install", WireguardStub, otherConf));
+
             Assert.Equal((0, "STATUS:CONNECTED"), Run("install", WireguardStub, WriteConf()));
             Assert.Equal((0, "STATUS:CONNECTED"), Run("status"));
         }
