@@ -72,7 +72,7 @@ namespace BraleZa
             {
                 using (var sc = new ServiceController(ServiceName))
                 {
-                    var s = sc.Status;
+                    _ = sc.Status;
                     return true;
                 }
             }
